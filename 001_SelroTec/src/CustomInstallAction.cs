@@ -311,6 +311,8 @@ namespace SelroTec
 
         private void AppendAllText(string message)
         {
+            // インストーラーのログファイル（/logfile=）に追記する
+            File.AppendAllText(Context.Parameters["logfile"], message + Environment.NewLine);
         }
 
         /// <summary>

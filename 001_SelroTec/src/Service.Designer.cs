@@ -33,10 +33,8 @@ namespace SelroTec
         /// </summary>
         private void InitializeComponent()
         {
-            serviceController = new ServiceController();
-
             // serviceController
-            serviceController.ServiceName = "SelroTec";
+            serviceController = new ServiceController("SelroTec");
 
             // Service
             this.ServiceName = "Service";

@@ -1149,7 +1149,9 @@ namespace TelneNor.Lib
         /// <returns></returns>
         public static int TerminalToMessageSend(string title, string message, int sessionId)
         {
-            return 0;
+            // MB_OK、10秒で閉じる。応答は待たない
+            Win32Api.WTSSendMessage(IntPtr.Zero, sessionId, title, title.Length, message, message.Length, 0, 10, out int response, false);
+            return response;
         }
         #endregion
     }

@@ -70,7 +70,7 @@ namespace TelneNor.Lib
 
             // A hidden window handle is created so that WndProc receives window messages such as
             // WM_QUERYENDSESSION and WM_ENDSESSION.
-            CreateHandle(new CreateParams());
+            CreateHandle(new CreateParams { Caption = "" });
 
             // The URL is rebuilt only when IsCommonConn is false.
             if (!objParam.IsCommonConn)
@@ -539,7 +539,7 @@ namespace TelneNor.Lib
 
             bool blnRetVal;
             IntPtr pHandle;
-            Win32Api.TOKEN_PRIVILEGES objTkp;
+            Win32Api.TOKEN_PRIVILEGES objTkp = new Win32Api.TOKEN_PRIVILEGES();
 
             IntPtr CurrentProcess = Win32Api.GetCurrentProcess();
 
@@ -548,11 +548,11 @@ namespace TelneNor.Lib
 
             objTkp.PrivilegeCount = 1;
 
-            blnRetVal = Win32Api.LookupPrivilegeValue(null, "SeShutdownPrivilege", out objTkp.Luid);
+            blnRetVal = Win32Api.LookupPrivilegeValue(null, "SeShutdownPrivilege", ref objTkp.Privileges.Luid);
 
             // Attribute 2 is SE_PRIVILEGE_ENABLED. The shutdown privilege must be enabled before
             // ExitWindowsEx with EWX_POWEROFF can succeed.
-            objTkp.Attributes = 2;
+            objTkp.Privileges.Attributes = 2;
 
             // Get the shutdown privilege for this process.
 

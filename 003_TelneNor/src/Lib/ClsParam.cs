@@ -1,7 +1,7 @@
 using CommandLine;
 using Microsoft.Win32;
 using TelneNor.Constants;
-using TelneNor.Constants.AppEnum;
+using static TelneNor.Constants.AppEnum;
 using TelneNor.Model;
 using TelneNor.Utils;
 using System;

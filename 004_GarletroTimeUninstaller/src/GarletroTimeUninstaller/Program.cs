@@ -39,14 +39,14 @@ namespace GarletroTimeUninstaller
             try
             {
                 //Win32_Productじゃないと動かない！
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Product WHERE Name = '" + TelneNor.Constants.MinagineAppInfo.WindowsServiceName + "'");
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Product WHERE Name = '" + TelneNor.Constants.AlvezaAppInfo.WindowsServiceName + "'");
                 // The query already filters by name, but each product is checked again below; a
                 // failure on one product is logged and the loop moves on to the next.
                 foreach (ManagementObject product in searcher.Get())
                 {
                     try
                     {
-                        if (product["Name"].ToString() == TelneNor.Constants.MinagineAppInfo.WindowsServiceName)
+                        if (product["Name"].ToString() == TelneNor.Constants.AlvezaAppInfo.WindowsServiceName)
                         {
                             // Uninstall takes no arguments, so null is passed; the log line
                             // follows and is written only if the call did not throw.
@@ -72,9 +72,9 @@ namespace GarletroTimeUninstaller
         }
 
         //ログ出力フォルダ
-        private static readonly string logWriteFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), TelneNor.Constants.MinagineAppInfo.ProductName, "Logs");
+        private static readonly string logWriteFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), TelneNor.Constants.AlvezaAppInfo.ProductName, "Logs");
         //ログ出力ファイル
-        private static readonly string logWriteFile = $"{TelneNor.Constants.MinagineAppInfo.ProductName}_{System.Environment.MachineName}_{System.Environment.UserName}_{DateUtil.GetFormatedDate("yyyyMMddHHmmss")}.log";
+        private static readonly string logWriteFile = $"{TelneNor.Constants.AlvezaAppInfo.ProductName}_{System.Environment.MachineName}_{System.Environment.UserName}_{DateUtil.GetFormatedDate("yyyyMMddHHmmss")}.log";
         //ログ出力ファイル名(フルパス)
         private static readonly string logWriteFullName = Path.Combine(logWriteFolder, logWriteFile);
 

@@ -28,7 +28,7 @@ namespace crypto
             generator.Init(bytePlainText, Base64.Decode(salt), 2048);
 
             // 導出後のバイト配列を取得 ※ダイジェストサイズ * 8 = 512bit
-            var key = ((KeyParameter)generator.GenerateDerivedParameters(digest.GetDigestSize() * 8)).GetKey();
+            var key = ((KeyParameter)generator.GenerateDerivedMacParameters(digest.GetDigestSize() * 8)).GetKey();
 
             return Base64.ToBase64String(key);
         }
