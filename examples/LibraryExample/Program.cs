@@ -1,0 +1,32 @@
+// Calls the TelneNor library's public calls that no program of the project reaches, on the win32 stand-in:
+// impersonation of a local account, the PAC proxy lookup, and a trace of the route to an address.
+//   mono LibraryExample.exe [user] [address]     (defaults: nobody, 127.0.0.1)
+using System;
+using System.Security.Principal;
+using TelneNor.Constants;
+using TelneNor.Utils;
+
+static class Program
+{
+    static void Main(string[] args)
+    {
+        string user = args.Length > 0 ? args[0] : "nobody";
+        string address = args.Length > 1 ? args[1] : "127.0.0.1";
+
+        using (var context = ImpersobationUtil.GetImpersonationContext(user, ".", "", AppEnum.ExecuteMode.Windows))
+        {
+            Console.WriteLine("Impersonating: " + WindowsIdentity.GetCurrent().Name);
+            context.Undo();
+        }
+        Console.WriteLine("After Undo: " + WindowsIdentity.GetCurrent().Name);
+
+        int errCode = 0;
+        string proxy = ImpersobationUtil.GetProxyForUrlUsingPac("http://localhost:3011/api/stamp", "http://localhost/proxy.pac", ref errCode);
+        Console.WriteLine("Proxy: " + (proxy ?? "(none: direct)") + " error code: " + errCode);
+
+        foreach (TracertEntry entry in NetworkUtil.Tracert(address, NetworkCheck.MaxHops, NetworkCheck.Timeout))
+        {
+            Console.WriteLine("Tracert: " + entry);
+        }
+    }
+}
