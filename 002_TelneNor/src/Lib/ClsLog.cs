@@ -869,7 +869,7 @@ namespace TelneNor.Lib
             // The message is saved to a file before the notification is tried; if the process
             // stops partway, the file stays behind for ResendingNotify to pick up.
             string filePath = Path.Combine(this.NotifyHistoryWriteFolder, fileName);
-            using (FileStream fs = new FileStream(filePath, FileMode.Append, FileAccess.ReadWrite, FileShare.ReadWrite))
+            using (FileStream fs = new FileStream(filePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
             {
                 using (StreamWriter sw = new StreamWriter(fs))
                 {
