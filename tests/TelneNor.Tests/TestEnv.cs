@@ -150,12 +150,20 @@ namespace TelneNor.Tests
             return process;
         }
 
-        public static Process Run(string file, string args, int seconds = 120)
+        public static Process Run(string file, string args, int seconds = 120, StringBuilder output = null)
         {
-            Process process = Start(file, args);
+            Process process = Start(file, args, null, output);
             Assert.True(process.WaitForExit(seconds * 1000), file + " " + args + " did not end");
             process.WaitForExit();
             return process;
+        }
+
+        /// <summary>The lines that a command prints.</summary>
+        public static string[] Lines(string file, string args)
+        {
+            var output = new StringBuilder();
+            Run(file, args, 60, output);
+            return output.ToString().Split('\n').Select(line => line.Trim()).Where(line => line != "").ToArray();
         }
 
         public static bool WaitUntil(Func<bool> condition, int seconds = 30)
@@ -313,10 +321,11 @@ namespace TelneNor.Tests
 
         public void Dispose()
         {
+            // Only the timed wait: a popup started by the service keeps its output open.
             if (!process.HasExited)
             {
                 process.Kill();
-                process.WaitForExit();
+                process.WaitForExit(10000);
             }
             File.Delete(lockFile);
         }
