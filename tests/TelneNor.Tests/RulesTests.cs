@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using System;
 using System.IO;
+using System.Linq;
 using TelneNor.Constants;
 using TelneNor.Lib;
 using TelneNor.Model;
@@ -185,6 +186,27 @@ namespace TelneNor.Tests
             Assert.Throws<ArgumentException>(() => new OptionConfigFile(Path.Combine(dir, "absent.xml")));
             string doubled = OptionFile(root => root.Add(new System.Xml.Linq.XElement(OptionConfig.GarletroTimeSetting)));
             Assert.Throws<InvalidOperationException>(() => new OptionConfigFile(doubled));
+        }
+
+        [Fact]
+        public void Library_ImpersonatesALocalAccount_FindsNoPacProxy_AndTracesTheRoute()
+        {
+            using (var context = TelneNor.Utils.ImpersobationUtil.GetImpersonationContext("nobody", ".", "", AppEnum.ExecuteMode.Windows))
+            {
+                Assert.Equal("nobody", System.Security.Principal.WindowsIdentity.GetCurrent().Name);
+                context.Undo();
+            }
+            Assert.Equal(Environment.UserName, System.Security.Principal.WindowsIdentity.GetCurrent().Name);
+            Assert.Throws<ArgumentException>(() => TelneNor.Utils.ImpersobationUtil.GetImpersonationContext("no-such-user", ".", "", AppEnum.ExecuteMode.Windows));
+
+            int errCode = -1;
+            Assert.Null(TelneNor.Utils.ImpersobationUtil.GetProxyForUrlUsingPac("http://localhost:3011/", "http://localhost/proxy.pac", ref errCode));
+            Assert.Equal(0, errCode);
+
+            var hops = TelneNor.Utils.NetworkUtil.Tracert("127.0.0.1", NetworkCheck.MaxHops, NetworkCheck.Timeout).ToList();
+            Assert.Equal(System.Net.NetworkInformation.IPStatus.Success, hops.Single().ReplyStatus);
+            Assert.Equal("127.0.0.1", hops[0].Address);
+            Assert.Throws<ArgumentException>(() => TelneNor.Utils.NetworkUtil.Tracert("not an address", 1, 100).ToList());
         }
 
         [Fact]
