@@ -31,9 +31,10 @@ xvfb-run -a -s "-screen 0 1024x768x24" \
   mono "$runner" tests/TelneNor.Tests/bin/Release/net48/TelneNor.Tests.dll -parallel none -noshadow \
   -xml "$run_dir/results.xml" "$@" || status=$?
 
-/usr/bin/python3 - "$run_dir/results.xml" <<'PY'
+[ ! -f "$run_dir/results.xml" ] || /usr/bin/python3 - "$run_dir/results.xml" <<'PY'
 import sys, xml.etree.ElementTree as ET
 tests = ET.parse(sys.argv[1]).getroot().findall(".//test")
 print(f"{sum(t.get('result') == 'Pass' for t in tests)} passed, {sum(t.get('result') == 'Fail' for t in tests)} failed")
 PY
+[ -f "$run_dir/results.xml" ] || echo "0 passed, 1 failed"
 exit $status
