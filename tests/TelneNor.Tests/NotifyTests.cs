@@ -109,6 +109,19 @@ namespace TelneNor.Tests
         }
 
         [Fact]
+        public void StartProcess_RunsInTheConsoleUsersSession_AndFailsWithoutAUserThere()
+        {
+            string done = Path.Combine(dir, "done");
+            Assert.True(ClsCreateProcess.StartProcess("touch " + done, out string message), message);
+            Assert.True(File.Exists(done));
+            Assert.Equal("", message);
+
+            TestEnv.ResetSessions();
+            Assert.False(ClsCreateProcess.StartProcess("touch " + done, out message));
+            Assert.Contains("WTSQueryUserToken Fail", message);
+        }
+
+        [Fact]
         public void Service_MailsAnErrorThroughSmtpWithAuthentication()
         {
             var options = MailOptions();

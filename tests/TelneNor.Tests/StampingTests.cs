@@ -94,14 +94,14 @@ namespace TelneNor.Tests
             {
                 var starter = new Thread(() => { Thread.Sleep(1000); server.Start(); });
                 starter.Start();
-                NetworkUtil.TestStamping(TestArgs);
+                NetworkUtil.TestStamping(new[] { "--test", "-y", "--snm", "localhost", "--get" });
                 starter.Join();
             }
 
             Assert.Equal(ExitCode.OK, Environment.ExitCode);
             Assert.Contains("打刻サーバーへの接続に失敗しました。(1/3)", Log);
             Assert.DoesNotContain("(2/3)", Log);
-            Assert.Contains("\t99\t", File.ReadAllText(record));
+            Assert.StartsWith("GET\t", File.ReadAllText(record));
         }
 
         [Fact]
