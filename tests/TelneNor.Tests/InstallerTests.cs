@@ -18,12 +18,6 @@ namespace TelneNor.Tests
     /// </summary>
     public class InstallerTests : IDisposable
     {
-        private static readonly string[] DWordOptions =
-        {
-            OptionConfig.Timeout, OptionConfig.Delay, OptionConfig.Retry, OptionConfig.Wait,
-            OptionConfig.QueueCheckWait, OptionConfig.Clean, OptionConfig.SmtpPort,
-        };
-
         private readonly string dir = TestEnv.NewTempDir();
         private readonly string besideBinary = Path.Combine(TestEnv.BinDir, AlvezaAppInfo.OptionSettingFileName);
         private readonly Hashtable savedState = new Hashtable();
@@ -95,7 +89,7 @@ namespace TelneNor.Tests
             {
                 foreach (string name in properties.Select(property => (string)typeof(OptionConfig).GetField(property.Name).GetValue(null)))
                 {
-                    Assert.Equal((name, DWordOptions.Contains(name) ? RegistryValueKind.DWord : RegistryValueKind.String), (name, key.GetValueKind(name)));
+                    Assert.Equal((name, TestEnv.DWordOptions.Contains(name) ? RegistryValueKind.DWord : RegistryValueKind.String), (name, key.GetValueKind(name)));
                 }
             }
             using (RegistryKey service = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\SelroTec"))

@@ -29,7 +29,8 @@ namespace TelneNor.Tests
         public static readonly string NotifyFolder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), AlvezaAppInfo.ProductName, "Notify");
 
-        private static readonly string[] DWordOptions =
+        /// <summary>The options that Commit writes as DWord (counts, timings, port).</summary>
+        public static readonly string[] DWordOptions =
         {
             OptionConfig.Timeout, OptionConfig.Delay, OptionConfig.Retry, OptionConfig.Wait,
             OptionConfig.QueueCheckWait, OptionConfig.Clean, OptionConfig.SmtpPort,
