@@ -52,30 +52,17 @@ namespace TelneNor.Lib
 
         public enum SECURITY_IMPERSONATION_LEVEL
         {
-            SecurityAnonymous,
-            SecurityIdentification,
-            SecurityImpersonation,
-            SecurityDelegation,
+            SecurityIdentification = 1,
         }
 
         public enum TOKEN_TYPE
         {
             TokenPrimary = 1,
-            TokenImpersonation,
         }
 
         public enum WTS_CONNECTSTATE_CLASS
         {
             WTSActive,
-            WTSConnected,
-            WTSConnectQuery,
-            WTSShadow,
-            WTSDisconnected,
-            WTSIdle,
-            WTSListen,
-            WTSReset,
-            WTSDown,
-            WTSInit,
         }
 
         public enum WTS_INFO_CLASS
