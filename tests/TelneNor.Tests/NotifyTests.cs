@@ -149,11 +149,9 @@ namespace TelneNor.Tests
         public void Mail_KeptPendingWhileSmtpIsDown_IsSentAndRemovedAtTheNextServiceStart()
         {
             TestEnv.WriteOptions(MailOptions());
-            var log = new ClsLog { ExecuteMode = AppEnum.ExecuteMode.Service };
-            var param = new ClsParam(AppEnum.ExecuteMode.Service) { ObjLog = log };
-            log.ObjParam = param;
+            ClsParam param = TestEnv.NewParam(AppEnum.ExecuteMode.Service);
             Assert.True(param.GetArgs(new[] { "-y", "--snm", "localhost" }));
-            log.Error("通知テスト：メール送信");
+            param.ObjLog.Error("通知テスト：メール送信");
             string pending = Assert.Single(Pending(LogOrNotify.UnprocessedNotifyMailFileName));
 
             using (LocalServer smtp = LocalServer.Smtp(SmtpPort))
@@ -173,9 +171,7 @@ namespace TelneNor.Tests
             options[OptionConfig.SmtpServer] = "";
             options.Remove(OptionConfig.SmtpPort);
             TestEnv.WriteOptions(options);
-            var log = new ClsLog { ExecuteMode = AppEnum.ExecuteMode.Service };
-            var param = new ClsParam(AppEnum.ExecuteMode.Service) { ObjLog = log };
-            log.ObjParam = param;
+            ClsParam param = TestEnv.NewParam(AppEnum.ExecuteMode.Service);
 
             Assert.False(param.GetArgs(new[] { "-y", "--snm", "localhost" }));
             Assert.Contains("通知先メールアドレス", param.ErrMsg);

@@ -29,9 +29,8 @@ namespace TelneNor.Tests
 
         private ClsParam NewParam(AppEnum.ExecuteMode mode)
         {
-            var log = new ClsLog { ExecuteMode = mode, LogWriteFullName = Path.Combine(dir, "test.log") };
-            var param = new ClsParam(mode) { ObjLog = log };
-            log.ObjParam = param;
+            ClsParam param = TestEnv.NewParam(mode);
+            param.ObjLog.LogWriteFullName = Path.Combine(dir, "test.log");
             return param;
         }
 

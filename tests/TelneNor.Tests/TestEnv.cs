@@ -45,6 +45,15 @@ namespace TelneNor.Tests
             return dir;
         }
 
+        /// <summary>ClsLog and ClsParam joined as the program joins them.</summary>
+        public static ClsParam NewParam(AppEnum.ExecuteMode mode)
+        {
+            var log = new ClsLog { ExecuteMode = mode };
+            var param = new ClsParam(mode) { ObjLog = log };
+            log.ObjParam = param;
+            return param;
+        }
+
         public static string NewTempDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "telnenor-tests", Guid.NewGuid().ToString("N"));
