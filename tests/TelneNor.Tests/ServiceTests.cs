@@ -95,7 +95,8 @@ namespace TelneNor.Tests
             {
                 TestEnv.WtsEvent("lock 1");
                 TestEnv.WtsEvent("unlock 1");
-                service.WaitForLog("状態=WTS_SESSION_UNLOCK");
+                // The first run has logged one unlock into the same folder: wait for this run's.
+                service.WaitForLog("状態=WTS_SESSION_UNLOCK", 2);
                 Assert.Contains("[DEBUG] イベント検知：SessionID=1 状態=WTS_SESSION_LOCK", service.Log);
                 service.Stop();
                 Assert.Empty(Stamps);
