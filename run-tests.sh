@@ -7,7 +7,7 @@ cd "$(dirname "$0")"
 
 packages="mono-devel mono-4.0-service libmono-system-windows-forms4.0-cil libmono-system-management4.0-cil
   libmono-system-configuration-install4.0-cil libmono-system-serviceprocess4.0-cil xvfb xauth gcc make libx11-dev
-  python3-aiosmtpd xdotool"
+  libpacparser-dev libcurl4-openssl-dev python3-aiosmtpd xdotool"
 missing=$(for package in $packages; do dpkg -s "$package" >/dev/null 2>&1 || echo "$package"; done)
 if [ -n "$missing" ]; then
   apt-get update

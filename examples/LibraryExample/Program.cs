@@ -1,6 +1,7 @@
 // Calls the TelneNor library's public calls that no program of the project reaches, on the win32 stand-in:
 // impersonation of a local account, the PAC proxy lookup, and a trace of the route to an address.
-//   mono LibraryExample.exe [user] [address]     (defaults: nobody, 127.0.0.1)
+//   mono LibraryExample.exe [user] [address] [pac url] [url]
+//     (defaults: nobody, 127.0.0.1, http://localhost/proxy.pac, http://localhost:3011/api/stamp)
 using System;
 using System.Security.Principal;
 using TelneNor.Constants;
@@ -12,6 +13,8 @@ static class Program
     {
         string user = args.Length > 0 ? args[0] : "nobody";
         string address = args.Length > 1 ? args[1] : "127.0.0.1";
+        string pacUrl = args.Length > 2 ? args[2] : "http://localhost/proxy.pac";
+        string url = args.Length > 3 ? args[3] : "http://localhost:3011/api/stamp";
 
         using (var context = ImpersobationUtil.GetImpersonationContext(user, ".", "", AppEnum.ExecuteMode.Windows))
         {
@@ -21,7 +24,7 @@ static class Program
         Console.WriteLine("After Undo: " + WindowsIdentity.GetCurrent().Name);
 
         int errCode = 0;
-        string proxy = ImpersobationUtil.GetProxyForUrlUsingPac("http://localhost:3011/api/stamp", "http://localhost/proxy.pac", ref errCode);
+        string proxy = ImpersobationUtil.GetProxyForUrlUsingPac(url, pacUrl, ref errCode);
         Console.WriteLine("Proxy: " + (proxy ?? "(none: direct)") + " error code: " + errCode);
 
         foreach (TracertEntry entry in NetworkUtil.Tracert(address, NetworkCheck.MaxHops, NetworkCheck.Timeout))

@@ -10,7 +10,10 @@
  * wtsevent (beside this file) plays Windows: it changes the table and posts the session messages to that window.
  * The error of a failed call is left in errno, which Mono reads for Marshal.GetLastWin32Error().
  */
+#include <curl/curl.h>
 #include <errno.h>
+#include <iconv.h>
+#include <pacparser.h>
 #include <pwd.h>
 #include <signal.h>
 #include <stdint.h>
@@ -295,13 +298,55 @@ BOOL DestroyEnvironmentBlock(void *environment)
     return environment != NULL;
 }
 
-/* ---- winhttp: no proxy (direct) for every URL ---- */
+/* ---- winhttp: the PAC file at the auto-config URL, fetched with libcurl and run by libpacparser ---- */
+
+typedef struct {
+    uint32_t flags;
+    uint32_t auto_detect_flags;
+    const uint16_t *auto_config_url;
+    void *reserved;
+    uint32_t reserved2;
+    BOOL auto_logon;
+} WINHTTP_AUTOPROXY_OPTIONS;
 
 typedef struct {
     uint32_t access_type;
-    void *proxy;
-    void *proxy_bypass;
+    uint16_t *proxy;
+    uint16_t *proxy_bypass;
 } WINHTTP_PROXY_INFO;
+
+typedef struct {
+    char *data;
+    size_t size;
+} BUFFER;
+
+/* Converts len bytes between character sets with iconv; the result is malloc'ed and ends with zeros. */
+static char *convert(const char *to, const char *from, const char *in, size_t len)
+{
+    iconv_t cd = iconv_open(to, from);
+    size_t left = len * 2 + 4;
+    char *out = calloc(left, 1), *p = out, *src = (char *)in;
+    iconv(cd, &src, &len, &p, &left);
+    iconv_close(cd);
+    return out;
+}
+
+static char *utf16_to_utf8(const uint16_t *s)
+{
+    size_t n = 0;
+    while (s[n]) n++;
+    return convert("UTF-8", "UTF-16LE", (const char *)s, n * 2);
+}
+
+static size_t append(char *data, size_t size, size_t count, void *buffer)
+{
+    BUFFER *b = buffer;
+    b->data = realloc(b->data, b->size + size * count + 1);
+    memcpy(b->data + b->size, data, size * count);
+    b->size += size * count;
+    b->data[b->size] = '\0';
+    return size * count;
+}
 
 void *WinHttpOpen(const void *agent, int access_type, void *proxy_name, void *proxy_bypass, int flags)
 {
@@ -309,14 +354,44 @@ void *WinHttpOpen(const void *agent, int access_type, void *proxy_name, void *pr
     return (void *)1;
 }
 
-BOOL WinHttpGetProxyForUrl(void *session, const void *url, void *options, WINHTTP_PROXY_INFO *info)
+/* "DIRECT" gives no proxy; the host:port of each "PROXY host:port" entry goes into the proxy list. */
+BOOL WinHttpGetProxyForUrl(void *session, const uint16_t *url, WINHTTP_AUTOPROXY_OPTIONS *options, WINHTTP_PROXY_INFO *info)
 {
-    (void)url; (void)options;
-    info->access_type = 1; /* WINHTTP_ACCESS_TYPE_NO_PROXY */
-    info->proxy = NULL;
+    char *pac_url = utf16_to_utf8(options->auto_config_url), *dest = utf16_to_utf8(url), *found = NULL;
+    const char *start = strstr(dest, "://") ? strstr(dest, "://") + 3 : dest;
+    char *host = strndup(start, strcspn(start, "/:?#"));
+    char list[4096] = "", *entry, *rest;
+    BUFFER script = { NULL, 0 };
+    int error = 0;
+    CURL *curl = curl_easy_init();
+
+    curl_easy_setopt(curl, CURLOPT_URL, pac_url);
+    curl_easy_setopt(curl, CURLOPT_FAILONERROR, 1L);
+    curl_easy_setopt(curl, CURLOPT_WRITEFUNCTION, append);
+    curl_easy_setopt(curl, CURLOPT_WRITEDATA, &script);
+    if (curl_easy_perform(curl) != CURLE_OK) {
+        error = 12167; /* ERROR_WINHTTP_UNABLE_TO_DOWNLOAD_SCRIPT */
+    } else {
+        pacparser_init();
+        if (pacparser_parse_pac_string(script.data ? script.data : "") && (found = pacparser_find_proxy(dest, host)))
+            found = strdup(found);
+        pacparser_cleanup();
+        if (!found)
+            error = 12166; /* ERROR_WINHTTP_BAD_AUTO_PROXY_SCRIPT */
+    }
+    curl_easy_cleanup(curl);
+
+    for (entry = found ? strtok_r(found, ";", &rest) : NULL; entry; entry = strtok_r(NULL, ";", &rest)) {
+        entry += strspn(entry, " ");
+        if (strncmp(entry, "PROXY ", 6) == 0)
+            snprintf(list + strlen(list), sizeof list - strlen(list), "%s%s", list[0] ? ";" : "", entry + 6 + strspn(entry + 6, " "));
+    }
+    info->access_type = list[0] ? 3 : 1; /* WINHTTP_ACCESS_TYPE_NAMED_PROXY : WINHTTP_ACCESS_TYPE_NO_PROXY */
+    info->proxy = list[0] ? (uint16_t *)convert("UTF-16LE", "UTF-8", list, strlen(list)) : NULL;
     info->proxy_bypass = NULL;
-    errno = 0;
-    return session != NULL;
+    free(pac_url); free(dest); free(host); free(script.data); free(found);
+    errno = error;
+    return session != NULL && error == 0;
 }
 
 BOOL WinHttpCloseHandle(void *handle)

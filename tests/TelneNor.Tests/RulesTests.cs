@@ -14,6 +14,8 @@ namespace TelneNor.Tests
     /// </summary>
     public class RulesTests : IDisposable
     {
+        private const int PacPort = 8000;
+
         private readonly string dir = TestEnv.NewTempDir();
 
         public RulesTests()
@@ -188,7 +190,7 @@ namespace TelneNor.Tests
         }
 
         [Fact]
-        public void Library_ImpersonatesALocalAccount_FindsNoPacProxy_AndTracesTheRoute()
+        public void Library_ImpersonatesALocalAccount_FindsThePacProxy_AndTracesTheRoute()
         {
             using (var context = TelneNor.Utils.ImpersobationUtil.GetImpersonationContext("nobody", ".", "", AppEnum.ExecuteMode.Windows))
             {
@@ -198,9 +200,18 @@ namespace TelneNor.Tests
             Assert.Equal(Environment.UserName, System.Security.Principal.WindowsIdentity.GetCurrent().Name);
             Assert.Throws<ArgumentException>(() => TelneNor.Utils.ImpersobationUtil.GetImpersonationContext("no-such-user", ".", "", AppEnum.ExecuteMode.Windows));
 
+            // The example's PAC file: the product's own server through a proxy, the rest direct.
             int errCode = -1;
-            Assert.Null(TelneNor.Utils.ImpersobationUtil.GetProxyForUrlUsingPac("http://localhost:3011/", "http://localhost/proxy.pac", ref errCode));
-            Assert.Equal(0, errCode);
+            string pacUrl = "http://localhost:" + PacPort + "/proxy.pac";
+            using (LocalServer.Http(Path.Combine(TestEnv.RepoRoot, "examples", "LibraryExample"), PacPort))
+            {
+                Assert.Equal("proxy.example:8080", TelneNor.Utils.ImpersobationUtil.GetProxyForUrlUsingPac("https://www.timeclock.example/api/stamp", pacUrl, ref errCode));
+                Assert.Equal(0, errCode);
+                Assert.Null(TelneNor.Utils.ImpersobationUtil.GetProxyForUrlUsingPac("http://localhost:3011/", pacUrl, ref errCode));
+                Assert.Equal(0, errCode);
+            }
+            Assert.Null(TelneNor.Utils.ImpersobationUtil.GetProxyForUrlUsingPac("http://localhost:3011/", pacUrl, ref errCode));
+            Assert.Equal(12167, errCode); // ERROR_WINHTTP_UNABLE_TO_DOWNLOAD_SCRIPT
 
             var hops = TelneNor.Utils.NetworkUtil.Tracert("127.0.0.1", NetworkCheck.MaxHops, NetworkCheck.Timeout).ToList();
             Assert.Equal(System.Net.NetworkInformation.IPStatus.Success, hops.Single().ReplyStatus);

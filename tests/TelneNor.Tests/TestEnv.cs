@@ -268,6 +268,12 @@ namespace TelneNor.Tests
                 : Path.Combine(TestEnv.RepoRoot, "stubs", "smtp-auth", "smtp_auth.py") + " --port " + port + " --user " + user + " --password " + password, port, true);
         }
 
+        /// <summary>Python's http.server, serving a folder on localhost.</summary>
+        public static LocalServer Http(string folder, int port)
+        {
+            return new LocalServer("-m http.server " + port + " --bind 127.0.0.1 --directory " + folder, port, true);
+        }
+
         public void Start()
         {
             Assert.False(TestEnv.IsListening(port), "port " + port + " is taken");
