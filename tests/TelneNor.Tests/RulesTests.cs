@@ -220,6 +220,24 @@ namespace TelneNor.Tests
         }
 
         [Fact]
+        public void Library_LogonScriptStamp_ReachesTheServer_OrIsQueuedUnderTheCurrentUser()
+        {
+            string record = Path.Combine(dir, "stamps.log");
+            string command = Path.Combine(TestEnv.RepoRoot, "examples", "LibraryExample", "bin", "Release", "net48", "LibraryExample.exe")
+                + " stamp --config " + OptionFile(root => root.Element(OptionConfig.WebConnect).Element(OptionConfig.Retry).Value = "0")
+                + " --sts start -y --snm localhost";
+            using (LocalServer.Timeclock(record))
+            {
+                Assert.Equal(ExitCode.OK, TestEnv.Run("mono", command).ExitCode);
+            }
+            Assert.Equal("01", File.ReadAllText(record).Split('\t')[2]);
+
+            Assert.Equal(ExitCode.Error, TestEnv.Run("mono", command).ExitCode);
+            Assert.Single(new ClsReg(AlvezaRegistry.GarletroRegAppKey).GetRegistoryList(true, LogOrNotify.UnprocessedQueuePrefix + "01", RegistryValueKind.MultiString));
+            Assert.Empty(TestEnv.Queue("01"));
+        }
+
+        [Fact]
         public void GetArgs_NeedsAnOptionFileAndAContractCode()
         {
             ClsParam param = NewParam(AppEnum.ExecuteMode.Win32Console);

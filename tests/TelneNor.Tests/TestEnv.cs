@@ -109,6 +109,7 @@ namespace TelneNor.Tests
         public static void ClearRegistry()
         {
             Registry.LocalMachine.DeleteSubKeyTree(AlvezaRegistry.GarletroRegAppKey, false);
+            Registry.CurrentUser.DeleteSubKeyTree(AlvezaRegistry.GarletroRegAppKey, false);
         }
 
         public static List<string> Queue(string sts)
