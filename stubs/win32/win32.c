@@ -358,7 +358,7 @@ void *WinHttpOpen(const void *agent, int access_type, void *proxy_name, void *pr
 BOOL WinHttpGetProxyForUrl(void *session, const uint16_t *url, WINHTTP_AUTOPROXY_OPTIONS *options, WINHTTP_PROXY_INFO *info)
 {
     char *pac_url = utf16_to_utf8(options->auto_config_url), *dest = utf16_to_utf8(url), *found = NULL;
-    const char *start = strstr(dest, "://") ? strstr(dest, "://") + 3 : dest;
+    const char *scheme_end = strstr(dest, "://"), *start = scheme_end ? scheme_end + 3 : dest;
     char *host = strndup(start, strcspn(start, "/:?#"));
     char list[4096] = "", *entry, *rest;
     BUFFER script = { NULL, 0 };

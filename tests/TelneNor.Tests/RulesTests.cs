@@ -233,7 +233,7 @@ namespace TelneNor.Tests
             Assert.Equal("01", File.ReadAllText(record).Split('\t')[2]);
 
             Assert.Equal(ExitCode.Error, TestEnv.Run("mono", command).ExitCode);
-            Assert.Single(new ClsReg(AlvezaRegistry.GarletroRegAppKey).GetRegistoryList(true, LogOrNotify.UnprocessedQueuePrefix + "01", RegistryValueKind.MultiString));
+            Assert.Single(TestEnv.Queue("01", currentUser: true));
             Assert.Empty(TestEnv.Queue("01"));
         }
 

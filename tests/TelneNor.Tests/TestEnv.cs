@@ -112,9 +112,9 @@ namespace TelneNor.Tests
             Registry.CurrentUser.DeleteSubKeyTree(AlvezaRegistry.GarletroRegAppKey, false);
         }
 
-        public static List<string> Queue(string sts)
+        public static List<string> Queue(string sts, bool currentUser = false)
         {
-            return new ClsReg(AlvezaRegistry.GarletroRegAppKey).GetRegistoryList(false, LogOrNotify.UnprocessedQueuePrefix + sts, RegistryValueKind.MultiString);
+            return new ClsReg(AlvezaRegistry.GarletroRegAppKey).GetRegistoryList(currentUser, LogOrNotify.UnprocessedQueuePrefix + sts, RegistryValueKind.MultiString);
         }
 
         /// <summary>Empties the session table of the win32 stand-in, then adds "id domain user" sessions.</summary>
