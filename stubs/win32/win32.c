@@ -79,8 +79,8 @@ uint32_t WaitForSingleObject(void *handle, uint32_t milliseconds)
     int status;
     if (waitpid(pid, &status, 0) == pid)
         return 0; /* WAIT_OBJECT_0 */
-    /* Already reaped by the runtime: wait until the pid is gone. */
-    for (; kill(pid, 0) == 0; waited += 100) {
+    /* Interrupted, or already reaped by the runtime: reap the child when it ends, or wait until the pid is gone. */
+    for (; waitpid(pid, &status, WNOHANG) != pid && kill(pid, 0) == 0; waited += 100) {
         if (milliseconds != 0xFFFFFFFF && waited >= milliseconds)
             return 0x102; /* WAIT_TIMEOUT */
         usleep(100000);
