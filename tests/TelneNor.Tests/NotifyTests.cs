@@ -164,6 +164,23 @@ namespace TelneNor.Tests
         }
 
         [Fact]
+        public void Mail_WithSslTlsOn_IsNotSentToAServerWithoutStartTls_AndStaysPending()
+        {
+            var options = MailOptions();
+            options[OptionConfig.SmtpSsltls] = "true";
+            TestEnv.WriteOptions(options);
+            ClsParam param = TestEnv.NewParam(AppEnum.ExecuteMode.Service);
+            Assert.True(param.GetArgs(new[] { "-y", "--snm", "localhost" }));
+
+            using (LocalServer smtp = LocalServer.Smtp(SmtpPort))
+            {
+                param.ObjLog.Error("通知テスト：暗号化");
+                Assert.Single(Pending(LogOrNotify.UnprocessedNotifyMailFileName));
+                Assert.DoesNotContain("通知テスト：暗号化", smtp.Text);
+            }
+        }
+
+        [Fact]
         public void GetArgs_WithMailOnAndItsSettingsMissing_NamesEveryMissingItem()
         {
             var options = MailOptions();

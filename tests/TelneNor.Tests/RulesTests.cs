@@ -5,6 +5,7 @@ using System.Linq;
 using TelneNor.Constants;
 using TelneNor.Lib;
 using TelneNor.Model;
+using TelneNor.Utils;
 using Xunit;
 
 namespace TelneNor.Tests
@@ -130,12 +131,14 @@ namespace TelneNor.Tests
             Assert.Equal(10, log.LogLevelCode);
             log.Debug("debug line");
             log.Warn("warn line");
-            log.LogLevelName = "none";
             log.Error("error line");
+            log.LogLevelName = "none";
+            log.Error("unlogged line");
             string text = File.ReadAllText(log.LogWriteFullName);
             Assert.DoesNotContain("debug line", text);
             Assert.Contains("[WARN] warn line", text);
             Assert.Contains("[ERROR] error line", text);
+            Assert.DoesNotContain("unlogged line", text);
 
             log.LogLevelName = "unknown";
             Assert.Equal(1, log.LogLevelCode);
@@ -147,11 +150,20 @@ namespace TelneNor.Tests
             log.NotifyLevelName = "warn";
             log.Info("not notified");
             log.Warn("notified");
+            log.NotifyLevelName = "none";
+            log.Error("never notified");
             string[] pending = Directory.GetFiles(TestEnv.NotifyFolder, string.Format(LogOrNotify.UnprocessedNotifyMailFileName, "*"));
             Assert.Single(pending);
             Assert.Contains("notified", File.ReadAllText(pending[0]));
             Assert.Empty(Directory.GetFiles(TestEnv.NotifyFolder, string.Format(LogOrNotify.UnprocessedNotifyPopupFileName, "*")));
             TestEnv.ClearNotify();
+
+            // With popup and mail on and no notify folder to write in, each fails once and the error is still logged.
+            log.IsNotifyPopup = true;
+            log.NotifyLevelName = "error";
+            log.NotifyHistoryWriteFolder = Path.Combine(dir, "absent");
+            log.Error("unnotifiable line");
+            Assert.Contains("[ERROR] unnotifiable line", File.ReadAllText(log.LogWriteFullName));
         }
 
         [Fact]
@@ -171,6 +183,20 @@ namespace TelneNor.Tests
             Assert.Equal(new[] { null, "20261201083000", "02", @"DOM\a,b" }, fields);
             Assert.Equal(("20261201083000", "02", @"DOM\a,b"), (other.Tim, other.Sts, other.Idm));
             Assert.False(other.SplitQueueCsv(@"0,20261201083000,02,DOM\a", out _));
+
+            // The queued time reads back as the same local time, in a zone away from UTC too.
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal(other.Tim, DateUtil.GetFormatedDate("yyyyMMddHHmmss", DateUtil.ParseDateTime(other.Tim)));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
 
             Assert.True(param.DeleteQueue(entry, "02"));
             Assert.Empty(param.UnprocessedQueues);

@@ -400,7 +400,7 @@ namespace TelneNor.Lib
         {
             // A message is written when the configured level is at or below its own; e.g.
             // logLevelCode 5 (info) skips Debug but writes Info, Warn and Error.
-            if (this.logLevelCode <= 1)
+            if (0 < this.logLevelCode && this.logLevelCode <= 1)
             {
                 Echo(GetPrefixMessage(1) + " " + message);
                 WriteFile(message, AppEnum.LogLevel.Debug);
@@ -408,7 +408,7 @@ namespace TelneNor.Lib
             }
             // Notification uses a separate threshold, so a message can be notified without being
             // logged and the other way round.
-            if (this.notifyLevelCode <= 1)
+            if (0 < this.notifyLevelCode && this.notifyLevelCode <= 1)
             {
                 ShowPopup(message, AppEnum.LogLevel.Debug);
                 SendMail(message, AppEnum.LogLevel.Debug);
@@ -422,13 +422,13 @@ namespace TelneNor.Lib
         /// <param name="message">メッセージ</param>
         public void Info(String message)
         {
-            if (this.logLevelCode <= 5)
+            if (0 < this.logLevelCode && this.logLevelCode <= 5)
             {
                 Echo(GetPrefixMessage(5) + " " + message);
                 WriteFile(message, AppEnum.LogLevel.Info);
                 WriteEventLog(message, EventLogEntryType.Information);
             }
-            if (this.notifyLevelCode <= 5)
+            if (0 < this.notifyLevelCode && this.notifyLevelCode <= 5)
             {
                 ShowPopup(message, AppEnum.LogLevel.Info);
                 SendMail(message, AppEnum.LogLevel.Info);
@@ -441,13 +441,13 @@ namespace TelneNor.Lib
         /// <param name="message">メッセージ</param>
         public void Warn(String message)
         {
-            if (this.logLevelCode <= 10)
+            if (0 < this.logLevelCode && this.logLevelCode <= 10)
             {
                 Echo(GetPrefixMessage(10) + " " + message);
                 WriteFile(message, AppEnum.LogLevel.Warn);
                 WriteEventLog(message, EventLogEntryType.Warning);
             }
-            if (this.notifyLevelCode <= 10)
+            if (0 < this.notifyLevelCode && this.notifyLevelCode <= 10)
             {
                 ShowPopup(message, AppEnum.LogLevel.Warn);
                 SendMail(message, AppEnum.LogLevel.Warn);
@@ -483,15 +483,14 @@ namespace TelneNor.Lib
                 message = sb.ToString();
             }
 
-            // With the levels limited to 0–20 this always holds, so Error is written at every
-            // level, including "none" (0).
-            if (this.logLevelCode <= 20)
+            // Error is written at every level but "none" (0).
+            if (0 < this.logLevelCode && this.logLevelCode <= 20)
             {
                 Echo(GetPrefixMessage(20) + " " + message);
                 WriteFile(message, AppEnum.LogLevel.Error);
                 WriteEventLog(message, EventLogEntryType.Error);
             }
-            if (this.notifyLevelCode <= 20)
+            if (0 < this.notifyLevelCode && this.notifyLevelCode <= 20)
             {
                 ShowPopup(message, AppEnum.LogLevel.Error);
                 SendMail(message, AppEnum.LogLevel.Error);
@@ -965,7 +964,12 @@ namespace TelneNor.Lib
                 // ファイルにも記録
                 WriteFile(errException.Message, AppEnum.LogLevel.Error, errException);
                 WriteEventLog(errException.Message, EventLogEntryType.Error, errException);
-                SendMail(errException.Message, AppEnum.LogLevel.Error, errException);
+                // A popup that reports an error (e set) was raised by error handling that mails
+                // on its own, so mailing here again would bounce between popup and mail.
+                if (e == null)
+                {
+                    SendMail(errException.Message, AppEnum.LogLevel.Error, errException);
+                }
             }
         }
 
@@ -995,8 +999,8 @@ namespace TelneNor.Lib
                 sbMsg.AppendLine("端末名\t\t：" + ObjParam.Tid);
                 sbMsg.AppendLine("ユーザ\t\t：" + ObjParam.Idm);
 
-                // The sender block is appended to the message here and is also placed before it
-                // when the pending file is written below.
+                // The sender block is appended to the message here, so the pending file written
+                // below holds it once.
                 message += sbMsg.ToString();
 
                 if (e != null)
@@ -1021,7 +1025,7 @@ namespace TelneNor.Lib
 
                 // The pending file holds the text being mailed, so a resend sends the same body
                 // from disk.
-                FileInfo fileInfo = WriteNotifyHistory(sbMsg.ToString() + message, string.Format(LogOrNotify.UnprocessedNotifyMailFileName, DateUtil.GetFormatedDate("yyyyMMddHHmmssfff")));
+                FileInfo fileInfo = WriteNotifyHistory(message, string.Format(LogOrNotify.UnprocessedNotifyMailFileName, DateUtil.GetFormatedDate("yyyyMMddHHmmssfff")));
 
                 if (!string.IsNullOrEmpty(fileInfo.FullName))
                 {
@@ -1034,6 +1038,7 @@ namespace TelneNor.Lib
                         ToAdd = this.NotifyMailAddress,
                         Subject = "[GarletroTime]ログオン／ログオフ打刻機能\u3000通知メール",
                         Body = message,
+                        UseSsltls = this.SmtpSsltls,
                         UseSmtpAuth = this.SmtpAuth,
                         SmtpUser = this.SmtpUser,
                         SmtpPass = this.SmtpPass,
@@ -1120,6 +1125,7 @@ namespace TelneNor.Lib
                             ToAdd = this.NotifyMailAddress,
                             Subject = "[GarletroTime]ログオン／ログオフ打刻機能\u3000通知メール",
                             Body = notifyMessage,
+                            UseSsltls = this.SmtpSsltls,
                             UseSmtpAuth = this.SmtpAuth,
                             SmtpUser = this.SmtpUser,
                             SmtpPass = this.SmtpPass,

@@ -92,9 +92,9 @@ namespace TelneNor.Lib
                 using (var smtp = new SmtpClient())
                 {
 
-                    // SecureSocketOptions.Auto lets MailKit choose the transport from the port, so
-                    // UseSsltls has no effect here.
-                    smtp.Connect(Host, Port, SecureSocketOptions.Auto);
+                    // With UseSsltls the connection must be encrypted: SSL/TLS from the start on port
+                    // 465, STARTTLS on any other port. Otherwise MailKit chooses from the port.
+                    smtp.Connect(Host, Port, UseSsltls ? (Port == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls) : SecureSocketOptions.Auto);
 
                     if (this.UseSmtpAuth)
                     {

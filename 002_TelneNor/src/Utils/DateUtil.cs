@@ -77,7 +77,8 @@ namespace TelneNor.Utils
             CultureInfo culture = new CultureInfo(CultureInfo.CurrentCulture.Name);
             culture.DateTimeFormat.Calendar = new GregorianCalendar(); //西暦1582年以降（グレゴリオ暦）
 
-            return target_datetime.ToLocalTime().ToString(strFormat, culture);
+            // Only a UTC time is converted; a parsed time of unspecified kind is already local.
+            return (target_datetime.Kind == DateTimeKind.Utc ? target_datetime.ToLocalTime() : target_datetime).ToString(strFormat, culture);
         }
 
         /// <summary>

@@ -49,11 +49,13 @@ namespace TelneNor.Utils
                 {
                     throw new ArgumentException(string.Format("GetImpersonationContextの取得に失敗しました。 ErrorCode:{0}", Marshal.GetLastWin32Error()));
                 }
-                // Disposing closes only this handle. WindowsIdentity keeps its own duplicate of
-                // the token, so impersonation continues after the using block ends.
+                // Disposing closes this handle and the identity's duplicate of the token; the
+                // thread keeps the token it impersonates, so impersonation continues after the
+                // using block ends.
                 using (safeTokenHandle)
+                using (WindowsIdentity identity = new WindowsIdentity(safeTokenHandle.DangerousGetHandle()))
                 {
-                    WindowsImpersonationContext impersonationContext = new WindowsIdentity(safeTokenHandle.DangerousGetHandle()).Impersonate();
+                    WindowsImpersonationContext impersonationContext = identity.Impersonate();
                     return impersonationContext;
                 }
             }

@@ -74,7 +74,7 @@ namespace TelneNor.Utils
         {
             // Sends a 32-byte zero payload. Any status other than Success, a timeout included,
             // counts as unreachable.
-            var ping = new Ping();
+            using var ping = new Ping();
             return ping.Send(
                 NetworkCheck.IPAddress,
                 NetworkCheck.Timeout,
@@ -99,7 +99,7 @@ namespace TelneNor.Utils
                 throw new ArgumentException(string.Format("IPアドレスが正しくありません。：{0}", ipAddress));
             }
 
-            var ping = new Ping();
+            using var ping = new Ping();
             // TTL starts at 1 and rises by one per probe. Each reply therefore comes from the hop
             // where the packet expired, and the last one comes from the target itself.
             var pingOptions = new PingOptions(1, true);
@@ -301,7 +301,7 @@ namespace TelneNor.Utils
             catch (Exception exp)
             {
                 string errMessage = "打刻テスト失敗" + Environment.NewLine + "打刻テストでシステムエラーが発生しました。" + exp.Message;
-                cParam.ObjLog.Error(errMessage, exp);
+                cParam?.ObjLog.Error(errMessage, exp);
             }
             // The code is only set here, not used to exit. The process reports it when it ends.
             Environment.ExitCode = optCode;
