@@ -102,8 +102,8 @@ namespace SelroTec
             // Commit runs only after every Install step has succeeded, so the copied option file
             // can be read here.
             base.Commit(savedState);
-            // The exit code set at the end of Commit is always this value; nothing below changes
-            // it.
+            // The exit code set at the end of Commit stays this value unless the test stamp below
+            // runs and leaves its own result.
             int exitCode = ExitCode.Exception;
 
             AppendAllText("Commit action of My Installer called.");
@@ -155,8 +155,8 @@ namespace SelroTec
 
             #region 打刻テスト
 
-            // Declared outside the try so the catch can log through it; the catch dereferences it,
-            // so an exception thrown before it is assigned surfaces from the catch instead.
+            // Declared outside the try so the catch can log through it; an exception thrown before
+            // it is assigned is only shown.
             ClsParam objParam = null;
             try
             {
@@ -173,6 +173,7 @@ namespace SelroTec
 
                 // A failed test clock-in is only shown and logged; it does not undo the install.
                 NetworkUtil.TestStamping(new string[] { "--test", "--verbose" });
+                exitCode = Environment.ExitCode;
             }
             catch (Exception ex)
             {
@@ -184,7 +185,7 @@ namespace SelroTec
                 // The popup is sent to the active console session because installer code may run
                 // without a visible desktop.
                 ShowMessageBox(message);
-                objParam.ObjLog.Error(message, ex);
+                objParam?.ObjLog.Error(message, ex);
             }
             #endregion
 

@@ -47,9 +47,9 @@ namespace SelroTec
                 if (argv.ContainsKey(LogOrNotify.RestartArgsKey))
                 {
                     ServiceController serviceController = new ServiceController(AlvezaAppInfo.WindowsServiceName, ".");
-                    // Running is only stopped, not started again, and Paused is only continued.
-                    // Other states such as StartPending do nothing. WaitForStatus has no timeout
-                    // here, so a stuck service keeps this process waiting.
+                    // Running is stopped and started again (or paused and continued), and Paused is
+                    // only continued. Other states such as StartPending do nothing. WaitForStatus has
+                    // no timeout here, so a stuck service keeps this process waiting.
                     switch (serviceController.Status)
                     {
                         case ServiceControllerStatus.Stopped:
@@ -61,11 +61,15 @@ namespace SelroTec
                             {
                                 serviceController.Stop();
                                 serviceController.WaitForStatus(ServiceControllerStatus.Stopped);
+                                serviceController.Start();
+                                serviceController.WaitForStatus(ServiceControllerStatus.Running);
                             }
                             else if (serviceController.CanPauseAndContinue)
                             {
                                 serviceController.Pause();
                                 serviceController.WaitForStatus(ServiceControllerStatus.Paused);
+                                serviceController.Continue();
+                                serviceController.WaitForStatus(ServiceControllerStatus.Running);
                             }
                             break;
                         case ServiceControllerStatus.Paused:
