@@ -284,6 +284,19 @@ namespace TelneNor.Tests
         }
 
         [Fact]
+        public void GetArgs_ServiceKeepsItsStatus_AndAMissingCleanTermCleansNothing()
+        {
+            var options = TestEnv.Options(dir);
+            options.Remove(OptionConfig.Clean);
+            TestEnv.WriteOptions(options);
+            ClsParam param = NewParam(AppEnum.ExecuteMode.Service);
+            param.ServiceState = "ON_START";
+
+            Assert.True(param.GetArgs(new[] { "-y", "--snm", "localhost" }));
+            Assert.Equal(("01", 0), (param.Sts, param.CleanTerm));
+        }
+
+        [Fact]
         public void GetArgs_TestModeBuildsTheStampFromTheArguments()
         {
             ClsParam param = NewParam(AppEnum.ExecuteMode.Win32Console);

@@ -120,16 +120,16 @@ namespace TelneNor.Lib
                         throw new Win32Exception(string.Format("CreateEnvironmentBlock() FAILED (Last Error: {0})", Marshal.GetLastWin32Error()));
                     }
 
-                    // Creation flags and environment are passed as 0 and IntPtr.Zero, so the flags
-                    // and block prepared above are not applied to this call.
+                    // The flags and the user's environment block prepared above are applied to this
+                    // call.
                     if (Win32Api.CreateProcessAsUser(duplicateToken,
                         null,
                         commandLine,
                         IntPtr.Zero,
                         IntPtr.Zero,
                         false,    // bINHERIT_HANDLES
-                        0,
-                        IntPtr.Zero,
+                        dwCreationFlags,
+                        envBlock,
                         null,
                         ref si,
                         out pi))
@@ -139,6 +139,7 @@ namespace TelneNor.Lib
                     else
                     {
                         ClsLog.TerminalToMessageSend("Message", string.Format("CreateProcessAsUser() failed (Last Error: {0})", Marshal.GetLastWin32Error()), (int)processId);
+                        Win32Api.DestroyEnvironmentBlock(envBlock);
                         throw new Win32Exception(string.Format("CreateProcessAsUser() failed (Last Error: {0})", Marshal.GetLastWin32Error()));
                     }
 

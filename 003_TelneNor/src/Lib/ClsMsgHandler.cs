@@ -557,6 +557,7 @@ namespace TelneNor.Lib
             // Get the shutdown privilege for this process.
 
             Win32Api.AdjustTokenPrivileges(pHandle, false, ref objTkp, 0, IntPtr.Zero, IntPtr.Zero);
+            Win32Api.CloseHandle(pHandle);
         }
 
 
@@ -1053,6 +1054,9 @@ namespace TelneNor.Lib
                         break;
 
                     case PowerModes.Resume:/* スリープ復帰時 */
+                        // Suspend removed the sessions it clocked out, so the logged-on sessions
+                        // are read again.
+                        _objWTService.GetSessionList();
                         if (ObjParam.IsLockSleepStamp && _objWTService.Sessions.Count > 0)
                         {
                             foreach (int intKey in new Hashtable(_objWTService.Sessions).Keys)

@@ -623,10 +623,9 @@ namespace TelneNor.Lib
                         this.SubDomain = (String.IsNullOrEmpty(this.OptsArgs.Value.Snm)) ? this.SubDomain : this.OptsArgs.Value.Snm;
                     }
 
-                    // GetStsDvsn returns null for an unknown value. This discards the status
-                    // derived from ServiceState whenever parsing succeeds, unless --sts or --test
-                    // supplies a value.
-                    this.Sts = this.GetStsDvsn(this.OptsArgs.Value.Sts);
+                    // Without a known --sts value the status derived from ServiceState is kept;
+                    // --test may still replace it below.
+                    this.Sts = this.GetStsDvsn(this.OptsArgs.Value.Sts, this.Sts);
                     // This check also runs before --test or --url can set IsCommonConn, so --sts
                     // is still required in Active Directory script mode.
                     if ((ExecuteMode == ExecuteMode.ActiveDirectoryScript) && (!this.IsCommonConn) && (String.IsNullOrEmpty(this.Sts)))
@@ -653,7 +652,13 @@ namespace TelneNor.Lib
                         this.ObjLog.LogLevelCode = 1;
                         this.ObjLog.LogLevelName = "debug";
 
-                        Uri url = new Uri(this.ServerUrl);
+                        if (!Uri.TryCreate(this.ServerUrl, UriKind.Absolute, out Uri url))
+                        {
+                            this.ErrMsg  = "打刻URLが正しくありません。 : --url <url>";
+                            this.IsUsage = true;
+                            blnRet            = false;
+                            return blnRet;
+                        }
                         this.ServerUrl = url.Scheme + "://" + url.Host + ":" + url.Port + url.AbsolutePath;
 
                         if (!String.IsNullOrEmpty(url.Query))
@@ -822,7 +827,7 @@ namespace TelneNor.Lib
                     }
 
                     // ログ設定
-                    if (!this.IsDryRun || !this.IsVerbose || !this.IsCommonConn)
+                    if (!this.IsDryRun && !this.IsVerbose && !this.IsCommonConn)
                     {
                         this.ObjLog.LogLevelName = this.OptsConfig.LogLevel;
                     }
@@ -905,7 +910,7 @@ namespace TelneNor.Lib
                             blnRet = false;
                         }
 
-                        if (String.IsNullOrEmpty(this.OptsConfig.SmtpPort))
+                        if (!int.TryParse(this.OptsConfig.SmtpPort, out _))
                         {
                             this.ErrMsg = this.ErrMsg + "メール通知を有効にする場合は、ポート番号を指定してください。" + Environment.NewLine;
                             blnRet = false;
@@ -931,8 +936,7 @@ namespace TelneNor.Lib
                         {
                             this.ObjLog.NotifyMailAddress = this.OptsConfig.NotifyMailAddress;
                             this.ObjLog.SmtpServer        = this.OptsConfig.SmtpServer;
-                            // The port is checked only for emptiness, so a non-numeric port throws
-                            // FormatException here.
+                            // The port was checked to be a number above.
                             this.ObjLog.SmtpPort          = int.Parse(this.OptsConfig.SmtpPort);
                             this.ObjLog.SmtpSsltls        = Boolean.TrueString.Equals(this.OptsConfig.SmtpSsltls, StringComparison.OrdinalIgnoreCase);
                             this.ObjLog.SmtpUser          = this.OptsConfig.SmtpUser;
@@ -1015,7 +1019,10 @@ namespace TelneNor.Lib
                     }
 
                     // ログメンテナンス ------
-                    this.CleanTerm = int.Parse(this.OptsConfig.Clean);
+                    if (!String.IsNullOrEmpty(this.OptsConfig.Clean))
+                    {
+                        this.CleanTerm = int.Parse(this.OptsConfig.Clean);
+                    }
                     if (this.ObjLog.IsHistoryWrite && (this.CleanTerm > 0))
                     {
                         this.ObjLog.Info("保存期間経過打刻履歴ファイルの削除中");
