@@ -34,6 +34,7 @@ namespace GarletroTimeUninstaller
             string procName = $"[{typeof(Program).Namespace}.{typeof(Program).Name}.DoUninstall{abc})]";
 
             bool result = false;
+            bool failed = false;
 
             //インストール済のアプリをアンインストールする
             try
@@ -41,7 +42,8 @@ namespace GarletroTimeUninstaller
                 //Win32_Productじゃないと動かない！
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Product WHERE Name = '" + TelneNor.Constants.AlvezaAppInfo.WindowsServiceName + "'");
                 // The query already filters by name, but each product is checked again below; a
-                // failure on one product is logged and the loop moves on to the next.
+                // failure on one product is logged, the loop moves on to the next, and the
+                // uninstall is reported as failed.
                 foreach (ManagementObject product in searcher.Get())
                 {
                     try
@@ -49,19 +51,25 @@ namespace GarletroTimeUninstaller
                         if (product["Name"].ToString() == TelneNor.Constants.AlvezaAppInfo.WindowsServiceName)
                         {
                             // Uninstall takes no arguments, so null is passed; the log line
-                            // follows and is written only if the call did not throw.
-                            product.InvokeMethod("Uninstall", null);
+                            // follows and is written only if the call did not throw and
+                            // returned 0 (a Windows Installer error code otherwise).
+                            uint returnValue = Convert.ToUInt32(product.InvokeMethod("Uninstall", null));
+                            if (returnValue != 0)
+                            {
+                                throw new System.ComponentModel.Win32Exception((int)returnValue);
+                            }
                             WriteFile($"{procName} UnInstall => Name:{product["Name"]} Vendor:{product["Vendor"]} Version:{product["Version"]}");
                         }
                     }
                     catch (Exception e)
                     {
                         WriteFile("インストール済のログイン／ログオフ打刻アプリのアンインストールに失敗しました。インストールを中止します。", e);
+                        failed = true;
                     }
                 }
-                // True once the query and loop finish, even if some single uninstall failed; only
-                // a failure of the query itself leaves false.
-                result = true;
+                // True once the query and loop finish with every uninstall done; a failure of the
+                // query itself leaves false.
+                result = !failed;
             }
             catch (Exception ex)
             {
