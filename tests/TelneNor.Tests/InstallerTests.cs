@@ -42,7 +42,7 @@ namespace TelneNor.Tests
         /// <summary>An option file with a value of its own in each setting that the install can keep.</summary>
         private string OptionFile()
         {
-            var xml = XDocument.Load(Path.Combine(TestEnv.RepoRoot, "001_SelroTec", AlvezaAppInfo.OptionSettingFileName));
+            var xml = XDocument.Load(Path.Combine(TestEnv.RepoRoot, "SelroTec", AlvezaAppInfo.OptionSettingFileName));
             XElement root = xml.Root;
             void Set(string group, string name, string value) => root.Element(group).Element(name).Value = value;
             Set(OptionConfig.WebConnect, OptionConfig.Timeout, "4000");

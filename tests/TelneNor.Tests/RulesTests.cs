@@ -39,7 +39,7 @@ namespace TelneNor.Tests
 
         private string OptionFile(Action<System.Xml.Linq.XElement> change = null)
         {
-            var xml = System.Xml.Linq.XDocument.Load(Path.Combine(TestEnv.RepoRoot, "001_SelroTec", AlvezaAppInfo.OptionSettingFileName));
+            var xml = System.Xml.Linq.XDocument.Load(Path.Combine(TestEnv.RepoRoot, "SelroTec", AlvezaAppInfo.OptionSettingFileName));
             xml.Root.Element(OptionConfig.LogWrite).Element(OptionConfig.Log).Value = Path.Combine(dir, "Logs");
             xml.Root.Element(OptionConfig.LogWrite).Element(OptionConfig.History).Value = Path.Combine(dir, "History");
             change?.Invoke(xml.Root);
@@ -206,7 +206,7 @@ namespace TelneNor.Tests
         [Fact]
         public void OptionConfigFile_ReadsTheShippedFile_AndRefusesMissingOrDoubledSettings()
         {
-            var file = new OptionConfigFile(Path.Combine(TestEnv.RepoRoot, "001_SelroTec", AlvezaAppInfo.OptionSettingFileName));
+            var file = new OptionConfigFile(Path.Combine(TestEnv.RepoRoot, "SelroTec", AlvezaAppInfo.OptionSettingFileName));
             Assert.Equal(("C000001", "10000", "2", "true", "error"), (file.Cid, file.Timeout, file.Retry, file.LoggedOn, file.NotifyLevel));
             Assert.Equal("0", file.SmtpPort);
 
