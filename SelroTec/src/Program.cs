@@ -19,11 +19,11 @@ namespace SelroTec
             if (args.Length > 0)
             {
                 var argv = new Dictionary<string, string>();
-                foreach (string file in args)
+                foreach (string arg in args)
                 {
                     // Each argument is key=value; a bare key gets an empty value. Only the first
                     // two parts are used, so "a=b=c" stores "b". A repeated key makes Add throw.
-                    var tokens = file.Split('=');
+                    var tokens = arg.Split('=');
                     if (tokens.Length == 1)
                     {
                         Array.Resize(ref tokens, 2);

@@ -61,10 +61,10 @@ namespace crypto
             // Rijndael in CBC mode with ISO 10126-2 padding; Encrypt and Decrypt must share this
             // setup, the key and the IV.
             var cipher = new PaddedBufferedBlockCipher(new CbcBlockCipher(new RijndaelEngine()), new ISO10126d2Padding());
-            var p1 = new KeyParameter(Base64.Decode(key));
+            var keyParameter = new KeyParameter(Base64.Decode(key));
             // With a null or empty IV, the key alone is used, with no IV.
-            var p2 = iv != null && iv.Length >= 1 ? new ParametersWithIV(p1, Base64.Decode(iv)) : (ICipherParameters)p1;
-            cipher.Init(isEncryption, p2);
+            var parameters = iv != null && iv.Length >= 1 ? new ParametersWithIV(keyParameter, Base64.Decode(iv)) : (ICipherParameters)keyParameter;
+            cipher.Init(isEncryption, parameters);
             return cipher;
         }
     }

@@ -28,21 +28,21 @@ namespace TelneNor.Lib
             Win32Api.PROCESS_INFORMATION pi = new Win32Api.PROCESS_INFORMATION();
             Win32Api.STARTUPINFO si = new Win32Api.STARTUPINFO();
 
-            uint processId = 0;
+            uint sessionId = 0;
 
             try
             {
                 // The console session id also serves as the session target passed to each log
                 // call; no session or user gives a failing token query, which is handled below.
-                processId = Win32Api.WTSGetActiveConsoleSessionId();
+                sessionId = Win32Api.WTSGetActiveConsoleSessionId();
                 // http://msdn.microsoft.com/en-us/library/aa382916(v=VS.85).aspx
                 // This function requires that the calling process be in the LocalSystem account. 
                 // It also requires that the calling process have the SE_TCB_NAME privilege
-                if (!Win32Api.WTSQueryUserToken(processId, out wtstoken))
+                if (!Win32Api.WTSQueryUserToken(sessionId, out wtstoken))
                 {
                     int ret = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
                     string str = ret.ToString();
-                    ClsLog.TerminalToMessageSend("Message", "WtsApi32.WTSQueryUserToken Fail: GetLastWin32Error => " + str, (int)processId);
+                    ClsLog.TerminalToMessageSend("Message", "WtsApi32.WTSQueryUserToken Fail: GetLastWin32Error => " + str, (int)sessionId);
                     throw new System.ComponentModel.Win32Exception("WtsApi32.WTSQueryUserToken Fail: GetLastWin32Error => " + str);
                 }
 
@@ -113,7 +113,7 @@ namespace TelneNor.Lib
                     }
                     else
                     {
-                        ClsLog.TerminalToMessageSend("Message", string.Format("CreateEnvironmentBlock() FAILED (Last Error: {0})", Marshal.GetLastWin32Error()), (int)processId);
+                        ClsLog.TerminalToMessageSend("Message", string.Format("CreateEnvironmentBlock() FAILED (Last Error: {0})", Marshal.GetLastWin32Error()), (int)sessionId);
                         envBlock = IntPtr.Zero;
                         // The error code is read a second time after logging, which may return a
                         // different value than the one logged.
@@ -138,7 +138,7 @@ namespace TelneNor.Lib
                     }
                     else
                     {
-                        ClsLog.TerminalToMessageSend("Message", string.Format("CreateProcessAsUser() failed (Last Error: {0})", Marshal.GetLastWin32Error()), (int)processId);
+                        ClsLog.TerminalToMessageSend("Message", string.Format("CreateProcessAsUser() failed (Last Error: {0})", Marshal.GetLastWin32Error()), (int)sessionId);
                         Win32Api.DestroyEnvironmentBlock(envBlock);
                         throw new Win32Exception(string.Format("CreateProcessAsUser() failed (Last Error: {0})", Marshal.GetLastWin32Error()));
                     }
@@ -151,7 +151,7 @@ namespace TelneNor.Lib
 
                     if (!Win32Api.DestroyEnvironmentBlock(envBlock))
                     {
-                        ClsLog.TerminalToMessageSend("Message", string.Format("DestroyEnvironmentBlock() failed (Last Error: {0})", Marshal.GetLastWin32Error()), (int)processId);
+                        ClsLog.TerminalToMessageSend("Message", string.Format("DestroyEnvironmentBlock() failed (Last Error: {0})", Marshal.GetLastWin32Error()), (int)sessionId);
                         throw new Win32Exception(string.Format("DestroyEnvironmentBlock() failed (Last Error: {0})", Marshal.GetLastWin32Error()));
                     }
 
@@ -159,13 +159,13 @@ namespace TelneNor.Lib
                 }
                 else
                 {
-                    ClsLog.TerminalToMessageSend("Message", string.Format("DuplicateTokenEx() failed (Last Error: {0})", Marshal.GetLastWin32Error()), (int)processId);
+                    ClsLog.TerminalToMessageSend("Message", string.Format("DuplicateTokenEx() failed (Last Error: {0})", Marshal.GetLastWin32Error()), (int)sessionId);
                     throw new Win32Exception(string.Format("DuplicateTokenEx() failed (Last Error: {0})", Marshal.GetLastWin32Error()));
                 }
             }
             catch (Exception ex)
             {
-                ClsLog.TerminalToMessageSend("Message", "[ClsCreateProcess.StartProcess()]エラーが発生しました。: " + ex.Message, (int)processId);
+                ClsLog.TerminalToMessageSend("Message", "[ClsCreateProcess.StartProcess()]エラーが発生しました。: " + ex.Message, (int)sessionId);
                 stringBuilder.AppendLine("[ClsCreateProcess.StartProcess()]エラーが発生しました。: " + ex.Message);
             }
             finally

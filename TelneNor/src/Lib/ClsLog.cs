@@ -301,7 +301,7 @@ namespace TelneNor.Lib
         /// <summary>
         /// 対象セッションID
         /// </summary>
-        public Int32 SessonID { get; set; }
+        public Int32 SessionID { get; set; }
 
         /// <summary>
         /// SMTPサーバ名
@@ -353,7 +353,7 @@ namespace TelneNor.Lib
 
             // Records the session attached to the physical console; the cast reinterprets the
             // unsigned result as Int32.
-            SessonID = (Int32)Win32Api.WTSGetActiveConsoleSessionId();
+            SessionID = (Int32)Win32Api.WTSGetActiveConsoleSessionId();
         }
 
         /// <summary>

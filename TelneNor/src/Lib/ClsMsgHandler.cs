@@ -208,9 +208,9 @@ namespace TelneNor.Lib
             if (ObjParam.IsProxy)
             {
                 sbuMsg.AppendLine("プロキシ        ：有効");
-                if (!string.IsNullOrEmpty(ObjParam.ProxySever))
+                if (!string.IsNullOrEmpty(ObjParam.ProxyServer))
                 {
-                    sbuMsg.AppendLine("プロキシサーバー：" + ObjParam.ProxySever);
+                    sbuMsg.AppendLine("プロキシサーバー：" + ObjParam.ProxyServer);
                 }
             }
 
@@ -945,8 +945,8 @@ namespace TelneNor.Lib
         /// </summary>
         private void OnSessionOther(int intSessionId, string strStatus)
         {
-            string strLogMsg1 = "イベント検知：SessionID=" + intSessionId.ToString() + " 状態=" + strStatus;
-            ObjParam.ObjLog.Debug(strLogMsg1);
+            string strLogMsg = "イベント検知：SessionID=" + intSessionId.ToString() + " 状態=" + strStatus;
+            ObjParam.ObjLog.Debug(strLogMsg);
         }
 
         /// <summary>
@@ -954,8 +954,8 @@ namespace TelneNor.Lib
         /// </summary>
         private void OnSessionOtherLog(int intSessionId, string strStatus)
         {
-            string strLogMsg1 = "イベント検知：SessionID=" + intSessionId.ToString() + " 状態=" + strStatus;
-            ObjParam.ObjLog.WriteFile(strLogMsg1, LogLevel.Debug);
+            string strLogMsg = "イベント検知：SessionID=" + intSessionId.ToString() + " 状態=" + strStatus;
+            ObjParam.ObjLog.WriteFile(strLogMsg, LogLevel.Debug);
         }
 
 

@@ -358,7 +358,7 @@ namespace TelneNor.Lib
         /// <summary>
         /// Proxy サーバー URL
         /// </summary>
-        public string ProxySever { get; set; }
+        public string ProxyServer { get; set; }
 
         /// <summary>
         /// PC状態フラグ
@@ -526,7 +526,7 @@ namespace TelneNor.Lib
         public Boolean GetArgs(String[] args)
         {
             Boolean blnRet  = true;
-            Boolean isChager= false;
+            Boolean isUserAgentChanged = false;
 
             this.CheckOsVer(); // OS バージョンチェック
 
@@ -609,7 +609,7 @@ namespace TelneNor.Lib
                     // In secret mode, any non-empty terminal, domain or user argument replaces the
                     // value read from the machine. An empty argument keeps the machine value. The
                     // IDM is then rebuilt from the two parts.
-                    this._blnIsSetSecretArg = this.OptsArgs.Value.SecredMode;
+                    this._blnIsSetSecretArg = this.OptsArgs.Value.SecretMode;
                     if (this._blnIsSetSecretArg)
                     {
                         // 外部から渡されたIDが設定されているか
@@ -699,18 +699,18 @@ namespace TelneNor.Lib
 
                     if (this.OptsArgs.Value.Chrome)
                     {
-                        isChager = true;
+                        isUserAgentChanged = true;
                         this.UserAgent = TelneNor.Constants.UserAgent.Chrome;
                     }
 
                     if (this.OptsArgs.Value.Ie8)
                     {
-                        isChager = true;
+                        isUserAgentChanged = true;
                         this.UserAgent = TelneNor.Constants.UserAgent.Ie8;
                     }
 
                     // 最後に判定しているため UserAgent のデフォルト値を正確に返す
-                    if (!isChager)
+                    if (!isUserAgentChanged)
                     {
                         this.UserAgent = this.AppName + "/" + this.AppVersion;
                     }
@@ -886,8 +886,8 @@ namespace TelneNor.Lib
                     this.IsProxy = Boolean.TrueString.Equals(this.OptsConfig.Proxy, StringComparison.OrdinalIgnoreCase);
                     if (this.IsProxy)
                     {
-                        this.ProxySever = this.OptsConfig.ProxyAddress;
-                        this.Proxy = "http://" + this.ProxySever;
+                        this.ProxyServer = this.OptsConfig.ProxyAddress;
+                        this.Proxy = "http://" + this.ProxyServer;
                     }
 
                     this.ObjLog.NotifyLevelName = this.OptsConfig.NotifyLevel;
@@ -1540,7 +1540,7 @@ namespace TelneNor.Lib
             // The prefix width is 20: one flag character, a comma, 14 timestamp digits, a comma, a
             // two-character status and a comma. The substring below relies on the timestamp always
             // being 14 characters and the status always being 2.
-            int intypysqLn = "1,yyyyMMddHHmmss,01,".Length;       // 登録フラグ + yyyyMMddHHmmss + 打刻種別
+            int intPrefixLen = "1,yyyyMMddHHmmss,01,".Length;       // 登録フラグ + yyyyMMddHHmmss + 打刻種別
             Boolean blnRet    = false;
 
             if (!String.IsNullOrEmpty(strQueueCsv))
@@ -1559,7 +1559,7 @@ namespace TelneNor.Lib
                         Idm = splitQueue[QueueOrder.Idm] = queues[QueueOrder.Idm];
                         blnRet          = true;
                     }
-                    else if (strQueueCsv.Length > intypysqLn)
+                    else if (strQueueCsv.Length > intPrefixLen)
                     {
                         Tim = queues[QueueOrder.Tim];
                         Sts = queues[QueueOrder.Sts];
@@ -1567,7 +1567,7 @@ namespace TelneNor.Lib
                         // so the IDM is taken as everything after the fixed-width prefix rather
                         // than from the split array. For "1,20240101083000,02,DOM\a,b" the prefix
                         // is 20 characters long and the IDM becomes "DOM\a,b".
-                        Idm          = splitQueue[QueueOrder.Idm] = strQueueCsv.Substring(intypysqLn, (strQueueCsv.Length - intypysqLn));
+                        Idm          = splitQueue[QueueOrder.Idm] = strQueueCsv.Substring(intPrefixLen, (strQueueCsv.Length - intPrefixLen));
                         blnRet          = true;
                     }
 
@@ -1589,7 +1589,7 @@ namespace TelneNor.Lib
         /// <returns>結果</returns>
         public bool SplitQueueCsv(List<string> strQueueCsv)
         {
-            int intypysqLn = "1,yyyyMMddHHmmss,01,".Length;       // 登録フラグ + yyyyMMddHHmmss + 打刻種別
+            int intPrefixLen = "1,yyyyMMddHHmmss,01,".Length;       // 登録フラグ + yyyyMMddHHmmss + 打刻種別
             Boolean blnRet    = false;
 
             // Every entry in the list is parsed in turn, so the properties end up holding the
@@ -1608,11 +1608,11 @@ namespace TelneNor.Lib
                             Idm    = queues[3];
                             blnRet    = true;
                         }
-                        else if (q.Length > intypysqLn)
+                        else if (q.Length > intPrefixLen)
                         {
                             Tim          = queues[1];
                             Sts          = queues[2];
-                            Idm          = q.Substring(intypysqLn, (q.Length - intypysqLn));
+                            Idm          = q.Substring(intPrefixLen, (q.Length - intPrefixLen));
                             blnRet          = true;
                         }
 

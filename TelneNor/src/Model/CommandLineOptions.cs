@@ -47,7 +47,7 @@ namespace TelneNor.Model
         /// This option has a short name only, with no long form.
         /// </summary>
         [Option('y', Required = false, HelpText = "隠しパラメータモード")]
-        public bool SecredMode { get; set; }
+        public bool SecretMode { get; set; }
         [Option("snm", Required = false, HelpText = "接続先サーバ名（サブドメイン）", MetaValue = "tenant-dev")]
         public string Snm { get; set; }
         [Option("tid", Required = false, HelpText = "端末ID")]

@@ -253,9 +253,9 @@ namespace TelneNor.Utils
                             if (cParam.IsProxy)
                             {
                                 sb.AppendLine("プロキシ\t\t：有効");
-                                if (!string.IsNullOrEmpty(cParam.ProxySever))
+                                if (!string.IsNullOrEmpty(cParam.ProxyServer))
                                 {
-                                    sb.AppendLine("プロキシサーバー：" + cParam.ProxySever);
+                                    sb.AppendLine("プロキシサーバー：" + cParam.ProxyServer);
                                 }
                             }
                             sb.AppendLine("UserAgent       ：" + cParam.UserAgent);
