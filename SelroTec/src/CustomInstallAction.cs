@@ -35,9 +35,6 @@ namespace SelroTec
                 // インストール情報
                 AppendAllText("Install action of My Installer called.");
 
-                // 勤怠管理の共通キーを取得
-                var clsReg = new ClsReg(AlvezaRegistry.GarletroRegAppKey);
-
                 // オプション設定ファイル
                 string fileCfg = Context.Parameters["config"];
 
@@ -224,7 +221,7 @@ namespace SelroTec
         {
             // Without saved state the base rollback cannot run, so this returns early and only
             // logs.
-            if ((null == savedState))
+            if (null == savedState)
             {
                 AppendAllText("Roolback Error !");
                 return;
@@ -323,8 +320,6 @@ namespace SelroTec
         private void ShowMessageBox(string message)
         {
             string title = AlvezaAppInfo.Title;
-            int titleLen = title.Length;
-            int messageLen = message.Length;
             // Style 0 gives a single OK button; the timeout is in seconds, and the final true
             // waits for the reply or the timeout.
             const int style = 0; // MB_OK
@@ -333,7 +328,7 @@ namespace SelroTec
             // console, not the service session.
             uint sessionId = Win32Api.WTSGetActiveConsoleSessionId();
 
-            Win32Api.WTSSendMessage(IntPtr.Zero, (int)sessionId, title, titleLen, message, messageLen, style, timeout, out int _, true);
+            Win32Api.WTSSendMessage(IntPtr.Zero, (int)sessionId, title, title.Length, message, message.Length, style, timeout, out int _, true);
         }
     }
 }

@@ -11,7 +11,7 @@ using Xunit;
 namespace TelneNor.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on: registry, crypt, clean-up, log levels, queue entries, option file, arguments.
+    /// The rules the programs rest on: registry, crypt, clean-up, log levels, queue entries, option file, arguments.
     /// </summary>
     public class RulesTests : IDisposable
     {

@@ -11,10 +11,7 @@ namespace GarletroTimeUninstaller
     {
         private static void Main(string[] args)
         {
-            char abc = '(';
-            // The bracket character comes from a variable, so the tag is rendered as
-            // "[Namespace.Program.Main()]", not from a literal inside the interpolation.
-            string procName = $"[{typeof(Program).Namespace}.{typeof(Program).Name}.Main{abc})]";
+            string procName = $"[{typeof(Program).Namespace}.{typeof(Program).Name}.Main()]";
             WriteFile($"{procName} 開始");
             // Starts as Error so that any close of the dialog other than OK reports failure.
             int exitCode = TelneNor.Constants.ExitCode.Error;
@@ -30,8 +27,7 @@ namespace GarletroTimeUninstaller
 
         public static bool DoUninstall()
         {
-            char abc = '(';
-            string procName = $"[{typeof(Program).Namespace}.{typeof(Program).Name}.DoUninstall{abc})]";
+            string procName = $"[{typeof(Program).Namespace}.{typeof(Program).Name}.DoUninstall()]";
 
             bool result = false;
             bool failed = false;

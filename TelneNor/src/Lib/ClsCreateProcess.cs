@@ -40,8 +40,7 @@ namespace TelneNor.Lib
                 // It also requires that the calling process have the SE_TCB_NAME privilege
                 if (!Win32Api.WTSQueryUserToken(sessionId, out wtstoken))
                 {
-                    int ret = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-                    string str = ret.ToString();
+                    string str = Marshal.GetLastWin32Error().ToString();
                     ClsLog.TerminalToMessageSend("Message", "WtsApi32.WTSQueryUserToken Fail: GetLastWin32Error => " + str, (int)sessionId);
                     throw new System.ComponentModel.Win32Exception("WtsApi32.WTSQueryUserToken Fail: GetLastWin32Error => " + str);
                 }
@@ -65,19 +64,18 @@ namespace TelneNor.Lib
                     Win32Api.TOKEN_PRIVILEGES tokenPrivileges = new Win32Api.TOKEN_PRIVILEGES();
                     tokenPrivileges.PrivilegeCount = 1;
                     tokenPrivileges.Privileges = new Win32Api.LUID_AND_ATTRIBUTES();
-                    Win32Api.TOKEN_PRIVILEGES tp = tokenPrivileges;
                     // The same structure is reused for both privileges; only the LUID changes
                     // between the two adjust calls, and neither call's result is checked.
-                    tp.Privileges.Attributes = 2; //SE_PRIVILEGE_ENABLED
+                    tokenPrivileges.Privileges.Attributes = 2; //SE_PRIVILEGE_ENABLED
                     UInt64 Luid = 0;
 
                     Win32Api.LookupPrivilegeValue(null, "SeAssignPrimaryTokenPrivilege", ref Luid);
-                    tp.Privileges.Luid = Luid;
-                    Win32Api.AdjustTokenPrivileges(duplicateToken, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
+                    tokenPrivileges.Privileges.Luid = Luid;
+                    Win32Api.AdjustTokenPrivileges(duplicateToken, false, ref tokenPrivileges, 0, IntPtr.Zero, IntPtr.Zero);
 
                     Win32Api.LookupPrivilegeValue(null, "SeIncreaseQuotaPrivilege", ref Luid);
-                    tp.Privileges.Luid = Luid;
-                    Win32Api.AdjustTokenPrivileges(duplicateToken, false, ref tp, 0, IntPtr.Zero, IntPtr.Zero);
+                    tokenPrivileges.Privileges.Luid = Luid;
+                    Win32Api.AdjustTokenPrivileges(duplicateToken, false, ref tokenPrivileges, 0, IntPtr.Zero, IntPtr.Zero);
 
                     si.cb = Marshal.SizeOf(si);
                     si.lpReserved = null;

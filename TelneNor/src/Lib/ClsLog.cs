@@ -27,7 +27,7 @@ namespace TelneNor.Lib
         /// <summary>
         /// ログレベル数値
         /// </summary>
-        private Int32 logLevelCode = 1;
+        private Int32 logLevelCode = (int)AppEnum.LogLevel.Debug;
 
         /// <summary>
         /// 通知レベル文字列
@@ -37,7 +37,7 @@ namespace TelneNor.Lib
         /// <summary>
         /// 通知レベル数値
         /// </summary>
-        private Int32 notifyLevelCode = 20;
+        private Int32 notifyLevelCode = (int)AppEnum.LogLevel.Error;
 
         #endregion
 
@@ -166,13 +166,13 @@ namespace TelneNor.Lib
                 logLevelCode = value;
                 switch (logLevelCode)
                 {
-                    case 0: logLevelName = "none"; break;
-                    case 1: logLevelName = "debug"; break;
-                    case 5: logLevelName = "info"; break;
-                    case 10: logLevelName = "warn"; break;
-                    case 20: logLevelName = "error"; break;
+                    case (int)AppEnum.LogLevel.None: logLevelName = "none"; break;
+                    case (int)AppEnum.LogLevel.Debug: logLevelName = "debug"; break;
+                    case (int)AppEnum.LogLevel.Info: logLevelName = "info"; break;
+                    case (int)AppEnum.LogLevel.Warn: logLevelName = "warn"; break;
+                    case (int)AppEnum.LogLevel.Error: logLevelName = "error"; break;
                     default:
-                        logLevelCode = 1;
+                        logLevelCode = (int)AppEnum.LogLevel.Debug;
                         logLevelName = "debug"; break;
                 }
             }
@@ -198,13 +198,13 @@ namespace TelneNor.Lib
                 }
                 switch (logLevelName)
                 {
-                    case "none": logLevelCode = 0; break;
-                    case "debug": logLevelCode = 1; break;
-                    case "info": logLevelCode = 5; break;
-                    case "warn": logLevelCode = 10; break;
-                    case "error": logLevelCode = 20; break;
+                    case "none": logLevelCode = (int)AppEnum.LogLevel.None; break;
+                    case "debug": logLevelCode = (int)AppEnum.LogLevel.Debug; break;
+                    case "info": logLevelCode = (int)AppEnum.LogLevel.Info; break;
+                    case "warn": logLevelCode = (int)AppEnum.LogLevel.Warn; break;
+                    case "error": logLevelCode = (int)AppEnum.LogLevel.Error; break;
                     default:
-                        logLevelCode = 1;
+                        logLevelCode = (int)AppEnum.LogLevel.Debug;
                         logLevelName = "debug"; break;
                 }
             }
@@ -223,13 +223,13 @@ namespace TelneNor.Lib
                 notifyLevelCode = value;
                 switch (notifyLevelCode)
                 {
-                    case 0: notifyLevelName = "none"; break;
-                    case 1: notifyLevelName = "debug"; break;
-                    case 5: notifyLevelName = "info"; break;
-                    case 10: notifyLevelName = "warn"; break;
-                    case 20: notifyLevelName = "error"; break;
+                    case (int)AppEnum.LogLevel.None: notifyLevelName = "none"; break;
+                    case (int)AppEnum.LogLevel.Debug: notifyLevelName = "debug"; break;
+                    case (int)AppEnum.LogLevel.Info: notifyLevelName = "info"; break;
+                    case (int)AppEnum.LogLevel.Warn: notifyLevelName = "warn"; break;
+                    case (int)AppEnum.LogLevel.Error: notifyLevelName = "error"; break;
                     default:
-                        notifyLevelCode = 1;
+                        notifyLevelCode = (int)AppEnum.LogLevel.Debug;
                         notifyLevelName = "debug"; break;
                 }
             }
@@ -255,13 +255,13 @@ namespace TelneNor.Lib
                 }
                 switch (notifyLevelName)
                 {
-                    case "none": notifyLevelCode = 0; break;
-                    case "debug": notifyLevelCode = 1; break;
-                    case "info": notifyLevelCode = 5; break;
-                    case "warn": notifyLevelCode = 10; break;
-                    case "error": notifyLevelCode = 20; break;
+                    case "none": notifyLevelCode = (int)AppEnum.LogLevel.None; break;
+                    case "debug": notifyLevelCode = (int)AppEnum.LogLevel.Debug; break;
+                    case "info": notifyLevelCode = (int)AppEnum.LogLevel.Info; break;
+                    case "warn": notifyLevelCode = (int)AppEnum.LogLevel.Warn; break;
+                    case "error": notifyLevelCode = (int)AppEnum.LogLevel.Error; break;
                     default:
-                        notifyLevelCode = 1;
+                        notifyLevelCode = (int)AppEnum.LogLevel.Debug;
                         notifyLevelName = "debug"; break;
                 }
             }
@@ -400,15 +400,15 @@ namespace TelneNor.Lib
         {
             // A message is written when the configured level is at or below its own; e.g.
             // logLevelCode 5 (info) skips Debug but writes Info, Warn and Error.
-            if (0 < this.logLevelCode && this.logLevelCode <= 1)
+            if (0 < this.logLevelCode && this.logLevelCode <= (int)AppEnum.LogLevel.Debug)
             {
-                Echo(GetPrefixMessage(1) + " " + message);
+                Echo(GetPrefixMessage((int)AppEnum.LogLevel.Debug) + " " + message);
                 WriteFile(message, AppEnum.LogLevel.Debug);
                 WriteEventLog(message, EventLogEntryType.Information);
             }
             // Notification uses a separate threshold, so a message can be notified without being
             // logged and the other way round.
-            if (0 < this.notifyLevelCode && this.notifyLevelCode <= 1)
+            if (0 < this.notifyLevelCode && this.notifyLevelCode <= (int)AppEnum.LogLevel.Debug)
             {
                 ShowPopup(message, AppEnum.LogLevel.Debug);
                 SendMail(message, AppEnum.LogLevel.Debug);
@@ -422,13 +422,13 @@ namespace TelneNor.Lib
         /// <param name="message">メッセージ</param>
         public void Info(String message)
         {
-            if (0 < this.logLevelCode && this.logLevelCode <= 5)
+            if (0 < this.logLevelCode && this.logLevelCode <= (int)AppEnum.LogLevel.Info)
             {
-                Echo(GetPrefixMessage(5) + " " + message);
+                Echo(GetPrefixMessage((int)AppEnum.LogLevel.Info) + " " + message);
                 WriteFile(message, AppEnum.LogLevel.Info);
                 WriteEventLog(message, EventLogEntryType.Information);
             }
-            if (0 < this.notifyLevelCode && this.notifyLevelCode <= 5)
+            if (0 < this.notifyLevelCode && this.notifyLevelCode <= (int)AppEnum.LogLevel.Info)
             {
                 ShowPopup(message, AppEnum.LogLevel.Info);
                 SendMail(message, AppEnum.LogLevel.Info);
@@ -441,13 +441,13 @@ namespace TelneNor.Lib
         /// <param name="message">メッセージ</param>
         public void Warn(String message)
         {
-            if (0 < this.logLevelCode && this.logLevelCode <= 10)
+            if (0 < this.logLevelCode && this.logLevelCode <= (int)AppEnum.LogLevel.Warn)
             {
-                Echo(GetPrefixMessage(10) + " " + message);
+                Echo(GetPrefixMessage((int)AppEnum.LogLevel.Warn) + " " + message);
                 WriteFile(message, AppEnum.LogLevel.Warn);
                 WriteEventLog(message, EventLogEntryType.Warning);
             }
-            if (0 < this.notifyLevelCode && this.notifyLevelCode <= 10)
+            if (0 < this.notifyLevelCode && this.notifyLevelCode <= (int)AppEnum.LogLevel.Warn)
             {
                 ShowPopup(message, AppEnum.LogLevel.Warn);
                 SendMail(message, AppEnum.LogLevel.Warn);
@@ -484,13 +484,13 @@ namespace TelneNor.Lib
             }
 
             // Error is written at every level but "none" (0).
-            if (0 < this.logLevelCode && this.logLevelCode <= 20)
+            if (0 < this.logLevelCode && this.logLevelCode <= (int)AppEnum.LogLevel.Error)
             {
-                Echo(GetPrefixMessage(20) + " " + message);
+                Echo(GetPrefixMessage((int)AppEnum.LogLevel.Error) + " " + message);
                 WriteFile(message, AppEnum.LogLevel.Error);
                 WriteEventLog(message, EventLogEntryType.Error);
             }
-            if (0 < this.notifyLevelCode && this.notifyLevelCode <= 20)
+            if (0 < this.notifyLevelCode && this.notifyLevelCode <= (int)AppEnum.LogLevel.Error)
             {
                 ShowPopup(message, AppEnum.LogLevel.Error);
                 SendMail(message, AppEnum.LogLevel.Error);
@@ -632,7 +632,7 @@ namespace TelneNor.Lib
             // Splits into 10000-character pieces, below the single-entry length limit; e.g. 25000
             // characters gives loopCnt 3: 0–9999, 10000–19999, then the remaining 5000. An empty
             // message gives loopCnt 0 and writes nothing.
-            double loopCnt = Math.Ceiling((Double)message.Length / (Double)(limitLen));
+            double loopCnt = Math.Ceiling(message.Length / limitLen);
             int startIndex = 0;
             double endIndex = limitLen;
             for (int j = 1; j <= loopCnt; j++)
@@ -669,16 +669,16 @@ namespace TelneNor.Lib
             // Codes without a level name (including 0) give an empty prefix.
             switch (intLevel)
             {
-                case 1: // "debug"
+                case (int)AppEnum.LogLevel.Debug:
                     strPrefix = "debug".ToUpper();
                     break;
-                case 5: // "info"
+                case (int)AppEnum.LogLevel.Info:
                     strPrefix = "info".ToUpper();
                     break;
-                case 10: // "warn"
+                case (int)AppEnum.LogLevel.Warn:
                     strPrefix = "warn".ToUpper();
                     break;
-                case 20: // "error"
+                case (int)AppEnum.LogLevel.Error:
                     strPrefix = "error".ToUpper();
                     break;
                 default:

@@ -405,7 +405,7 @@ namespace TelneNor.Lib
                             // are compared. For example, with a period of 7 and today the 20th, a
                             // stamp dated the 12th is dropped and one dated the 13th is resent.
                             DateTime targetTim = DateUtil.Now();
-                            targetTim = targetTim.AddDays((double)(LogOrNotify.ResendingPeriod * -1) );
+                            targetTim = targetTim.AddDays(LogOrNotify.ResendingPeriod * -1);
                             if (limit < targetTim.Date)
                             {
                                 ObjParam.ObjLog.Debug(
@@ -1012,7 +1012,7 @@ namespace TelneNor.Lib
 
             // With LogLevelCode 1, the message goes through Debug. Otherwise it is written only to
             // the log file at Debug level.
-            if (ObjParam.ObjLog.LogLevelCode == 1)
+            if (ObjParam.ObjLog.LogLevelCode == (int)LogLevel.Debug)
             {
                 ObjParam.ObjLog.Debug(strLogMsg);
             }

@@ -577,7 +577,7 @@ namespace TelneNor.Lib
                     this.IsVerbose = this.OptsArgs.Value.Verbose;
                     if (this.IsVerbose)
                     {
-                        this.ObjLog.LogLevelCode = 1;
+                        this.ObjLog.LogLevelCode = (int)LogLevel.Debug;
                         this.ObjLog.LogLevelName = "debug";
                     }
 
@@ -591,7 +591,7 @@ namespace TelneNor.Lib
                     this.IsDryRun = this.OptsArgs.Value.DryRun;
                     if (this.IsDryRun)
                     {
-                        this.ObjLog.LogLevelCode = 1;
+                        this.ObjLog.LogLevelCode = (int)LogLevel.Debug;
                         this.ObjLog.LogLevelName = "debug";
                     }
 
@@ -649,7 +649,7 @@ namespace TelneNor.Lib
                         this.IsCommonConn = true;
                         this.IsRemoveTags = true;
                         this.ObjLog.IsStdOut      = true;
-                        this.ObjLog.LogLevelCode = 1;
+                        this.ObjLog.LogLevelCode = (int)LogLevel.Debug;
                         this.ObjLog.LogLevelName = "debug";
 
                         if (!Uri.TryCreate(this.ServerUrl, UriKind.Absolute, out Uri url))
@@ -673,7 +673,7 @@ namespace TelneNor.Lib
                         this.IsRemoveTags     = true;
                         blnRet                = true;
                         this.ObjLog.IsStdOut      = true; // IsCommonConn の場合はデフォルト標準出力ログ
-                        this.ObjLog.LogLevelCode = 1;
+                        this.ObjLog.LogLevelCode = (int)LogLevel.Debug;
                         this.ObjLog.LogLevelName = "debug";
                         // --test ignores any --url value and uses the generated stamp URL with
                         // status 99.
@@ -1031,12 +1031,12 @@ namespace TelneNor.Lib
                             ObjLog      = this.ObjLog,
                             BasePath    = this.ObjLog.HistoryWriteFolder,
                             IsDirBasePath = true,
-                            Term        = double.Parse(this.CleanTerm.ToString()),
+                            Term        = this.CleanTerm,
                             Min         = 1,
                             Max         = 1
                         };
 
-                        if (1 == this.ObjLog.LogLevelCode)
+                        if ((int)LogLevel.Debug == this.ObjLog.LogLevelCode)
                         {
                             objRmTimer.IsVerbose = true;
                         }
@@ -1060,12 +1060,12 @@ namespace TelneNor.Lib
                             ObjLog      = this.ObjLog,
                             BasePath    = this.ObjLog.LogWriteFolder,
                             IsDirBasePath = true,
-                            Term        = double.Parse(this.CleanTerm.ToString()),
+                            Term        = this.CleanTerm,
                             Min         = 1,
                             Max         = 1
                         };
 
-                        if (1 == this.ObjLog.LogLevelCode)
+                        if ((int)LogLevel.Debug == this.ObjLog.LogLevelCode)
                         {
                             objRmTimer.IsVerbose = true;
                         }
@@ -1601,17 +1601,17 @@ namespace TelneNor.Lib
                 {
                     String[] queues = q.Split(',');
 
-                    if ((queues.Length > 3) && ("1".Equals(queues[0])))
+                    if ((queues.Length > 3) && ("1".Equals(queues[QueueOrder.Regist])))
                     {
                         if (queues.Length == 4)
                         {
-                            Idm    = queues[3];
+                            Idm    = queues[QueueOrder.Idm];
                             blnRet    = true;
                         }
                         else if (q.Length > intPrefixLen)
                         {
-                            Tim          = queues[1];
-                            Sts          = queues[2];
+                            Tim          = queues[QueueOrder.Tim];
+                            Sts          = queues[QueueOrder.Sts];
                             Idm          = q.Substring(intPrefixLen, (q.Length - intPrefixLen));
                             blnRet          = true;
                         }
@@ -1621,9 +1621,8 @@ namespace TelneNor.Lib
                         // come from that entry while Idm still holds an earlier value.
                         if (blnRet)
                         {
-                            Sts              = Sts;
-                            Tim              = queues[1];
-                            Sts              = queues[2];
+                            Tim              = queues[QueueOrder.Tim];
+                            Sts              = queues[QueueOrder.Sts];
                         }
                     }
                 }

@@ -164,7 +164,7 @@ namespace TelneNor.Model
                 xDocument = XDocument.Load(xFile);
                 // Single throws unless exactly one matching element exists anywhere in the
                 // document, so zero or duplicate setting blocks both fail construction.
-                xElement = xDocument.Descendants(OptionConfig.GarletroTimeSetting).Select(x => x).Single();
+                xElement = xDocument.Descendants(OptionConfig.GarletroTimeSetting).Single();
             }
             else
             {

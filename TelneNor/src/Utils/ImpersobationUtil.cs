@@ -55,8 +55,7 @@ namespace TelneNor.Utils
                 using (safeTokenHandle)
                 using (WindowsIdentity identity = new WindowsIdentity(safeTokenHandle.DangerousGetHandle()))
                 {
-                    WindowsImpersonationContext impersonationContext = identity.Impersonate();
-                    return impersonationContext;
+                    return identity.Impersonate();
                 }
             }
             catch (Exception)

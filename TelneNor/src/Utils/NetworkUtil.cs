@@ -266,10 +266,9 @@ namespace TelneNor.Utils
                             sb.AppendLine(".NET Framework  ：" + System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription);
                             cParam.ObjLog.Info(sb.ToString());
                             Lib.ClsSrvrConn cSrvrConn = new Lib.ClsSrvrConn(cParam);
-                            string t = "99";
                             // Only ExitCode.OK from ClockingOn counts as success. Whatever code it
                             // returns becomes the process exit code.
-                            optCode = cSrvrConn.ClockingOn(t, null, false);
+                            optCode = cSrvrConn.ClockingOn("99", null, false);
                             if (optCode == ExitCode.OK)
                             {
                                 cParam.ObjLog.Info("打刻テスト成功");
